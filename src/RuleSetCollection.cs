@@ -1,4 +1,5 @@
 using LanriNia.RulesEngine.Rules;
+using JasperFx;
 using Marten.Schema;
 using Newtonsoft.Json;
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using Marten;
-using Polecat;
 
 namespace LanriNia.RulesEngine.Persistence;
 
