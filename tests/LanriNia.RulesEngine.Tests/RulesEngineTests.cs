@@ -4,6 +4,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace LanriNia.RulesEngine.Tests;
 
+[Collection("PostgreSQL")]
 public class RulesEngineTests
 {
     [Theory]
