@@ -24,8 +24,8 @@ namespace LanriNia.RulesEngine
                     return i;
 
                 // Runs only after int fails, so "42" stays an int and "4.5" becomes a double.
-                // Parsing uses the current culture.
-                if (double.TryParse(input, out var d))
+                // Parsing uses the given culture.
+                if (double.TryParse(input, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands, culture, out var d))
                     return d;
 
                 // Try boolean

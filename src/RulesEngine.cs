@@ -55,9 +55,8 @@ namespace LanriNia.RulesEngine
                 .ConfigureAwait(false))
                 .ToList();
 
-            // Replaces the whole tracked list, dropping collections of every other TIn/TOut pair
-            // loaded earlier.
-            RuleSetCollections = collections.Cast<MartenDBEntity>().ToList();
+            // Replaces the tracked collections of this TIn/TOut pair and keeps those of every other.
+            RuleSetCollections = RuleSetCollections.Where(c => c is not RuleSetCollection<TIn, TOut>).Concat(collections).ToList();
 
             return collections;
         }

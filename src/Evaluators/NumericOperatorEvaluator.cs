@@ -84,21 +84,21 @@ namespace LanriNia.RulesEngine.Evaluators
                 case ulong ulongValue:
                     normalizedValue = ulongValue;
                     return true;
-                case float floatValue:
-                    // Converting NaN, infinity or values beyond about 7.9e28 to decimal throws
-                    // OverflowException here, which nothing in this method catches.
+                case float floatValue when Math.Abs(floatValue) < (double)decimal.MaxValue:
+                    // NaN, infinity and values beyond about 7.9e28 skip these cases and fail the
+                    // guarded conversion below.
                     normalizedValue = (decimal)floatValue;
                     return true;
-                case double doubleValue:
+                case double doubleValue when Math.Abs(doubleValue) < (double)decimal.MaxValue:
                     normalizedValue = (decimal)doubleValue;
                     return true;
                 case decimal decimalValue:
                     normalizedValue = decimalValue;
                     return true;
                 case string text:
-                    // Invariant culture is tried first, so "1,5" reads as 15 before any
-                    // current-culture reading as 1.5 is tried.
-                    if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariantParsed))
+                    // Invariant culture is tried first, without group separators, so "1,5" falls
+                    // through to the current culture, which may read it as 1.5.
+                    if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
                     {
                         normalizedValue = invariantParsed;
                         return true;

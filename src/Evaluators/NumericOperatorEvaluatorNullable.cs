@@ -93,21 +93,21 @@ namespace LanriNia.RulesEngine.Evaluators
                 case ulong ulongValue:
                     normalizedValue = ulongValue;
                     return true;
-                case float floatValue:
-                    // A NaN or infinite float or double, or one beyond decimal's range, throws
-                    // here since these casts are outside the catch blocks below.
+                case float floatValue when Math.Abs(floatValue) < (double)decimal.MaxValue:
+                    // A NaN or infinite float or double, or one beyond decimal's range, skips
+                    // these casts and fails in the catch blocks below.
                     normalizedValue = (decimal)floatValue;
                     return true;
-                case double doubleValue:
+                case double doubleValue when Math.Abs(doubleValue) < (double)decimal.MaxValue:
                     normalizedValue = (decimal)doubleValue;
                     return true;
                 case decimal decimalValue:
                     normalizedValue = decimalValue;
                     return true;
                 case string text:
-                    // Invariant parsing wins, so "1,000" reads as 1000 before the current culture
-                    // is tried.
-                    if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariantParsed))
+                    // Invariant parsing, without group separators, wins, so "1,000" is left to the
+                    // current culture.
+                    if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var invariantParsed))
                     {
                         normalizedValue = invariantParsed;
                         return true;

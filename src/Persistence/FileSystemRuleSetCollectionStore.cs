@@ -245,14 +245,9 @@ public class FileSystemRuleSetCollectionStore<TIn, TOut> : IRuleSetCollectionSto
             var tempPath = path + ".tmp";
             File.WriteAllText(tempPath, content);
 
-            // The old file is deleted before the move, so for a brief moment neither file exists
-            // at the final path and readers may see the collection as missing.
-            if (File.Exists(path))
-            {
-                File.Delete(path);
-            }
-
-            File.Move(tempPath, path);
+            // The move replaces the old file in one step, so readers never see the collection
+            // as missing.
+            File.Move(tempPath, path, overwrite: true);
         }
 
         await Task.CompletedTask;

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 
 namespace LanriNia.RulesEngine.Persistence;
 
@@ -8,6 +9,7 @@ internal static class RuleSetCollectionJsonSerializer
     {
         Formatting = Formatting.Indented,
         TypeNameHandling = TypeNameHandling.Auto,
+        SerializationBinder = new RulesEngineTypesBinder(),
         NullValueHandling = NullValueHandling.Include,
         DateFormatHandling = DateFormatHandling.IsoDateFormat,
         ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
@@ -23,5 +25,14 @@ internal static class RuleSetCollectionJsonSerializer
         where TOut : IComparable<TOut>
     {
         return JsonConvert.DeserializeObject<RuleSetCollection<TIn, TOut>>(payloadJson, Settings);
+    }
+
+    // Embedded type names may only name this library's own types, such as RuleDateRange.
+    private sealed class RulesEngineTypesBinder : DefaultSerializationBinder
+    {
+        public override Type BindToType(string? assemblyName, string typeName) =>
+            assemblyName == typeof(RulesEngineTypesBinder).Assembly.GetName().Name
+                ? base.BindToType(assemblyName, typeName)
+                : throw new JsonSerializationException($"Type '{typeName}' is not allowed in a rule set collection.");
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using LanriNia.RulesEngine.Rules;
 
 namespace LanriNia.RulesEngine.Tests;
@@ -44,6 +45,8 @@ public class EvaluationTests
     [InlineData("Score", "NOT EXISTS", null, true)]
     [InlineData("Score", "EXISTS", null, false)]
     [InlineData("Score", ">", 1, false)]
+    [InlineData("Age", "<", double.PositiveInfinity, false)]
+    [InlineData("Score", "!=", double.NaN, false)]
     [InlineData("Tier", "==", "gold", true)]
     [InlineData("Tier", "==", "3", true)]
     [InlineData("Tier", "!=", 2, true)]
@@ -239,5 +242,22 @@ public class EvaluationTests
         Assert.Equal(4.5, converter.ConvertFrom(4.5.ToString()));
         Assert.Equal(true, converter.ConvertFrom("True"));
         Assert.Equal("hello", converter.ConvertFrom("hello"));
+    }
+
+    [Fact]
+    public void Numbers_are_read_in_the_culture_that_writes_them()
+    {
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.True(Rule("Balance", "==", "250,0").Evaluate(Anna));
+            Assert.True(Rule("Score", ">", "1,5").Evaluate(new Person { Score = 2 }));
+            Assert.Equal(4.5, new ObjectTypeConverter().ConvertFrom(null!, CultureInfo.InvariantCulture, "4.5"));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = previous;
+        }
     }
 }

@@ -42,6 +42,7 @@ public class RulesEngineTests
         var loaded = other.LoadCollections<Person, int>();
         Assert.Single(loaded, c => c.Name == name);
         Assert.Contains(loaded, c => c.Name == emptyName);
+        await other.LoadCollectionsAsync<Person, string>();
         var reloaded = other.GetCollection<Person, int>(name)!;
         Assert.Equal(2, reloaded.RuleSets.Count);
         Assert.Equal(3, reloaded.EvaluateFirst(new Person { Age = 70 }));

@@ -54,6 +54,7 @@ public class StoreTests
 
             File.WriteAllText(Path.Combine(directory, "broken.json"), "{ not json");
             File.WriteAllText(Path.Combine(directory, "list.json"), "[1, 2]");
+            File.WriteAllText(Path.Combine(directory, "typed.json"), """{ "Variables": [{ "Value": { "$type": "System.Collections.Generic.List`1[[System.String, System.Private.CoreLib]], System.Private.CoreLib", "$values": ["a"] } }] }""");
             Assert.Equal([collection.Id], (await store.GetAllAsync()).Select(c => c.Id));
 
             var source = RuleSetCollectionStoreFactory.CreateInMemoryStore<Person, int>();
