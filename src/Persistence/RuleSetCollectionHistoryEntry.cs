@@ -22,7 +22,7 @@ public sealed class RuleSetCollectionHistoryEntry<TIn, TOut>
     public string? Actor { get; init; }
 
     /// <summary>
-    /// For <see cref="RuleSetCollectionHistoryAction.Rollback"/> entries: the prior version that
+    /// For <see cref="RuleSetCollectionHistoryAction.RolledBack"/> entries: the prior version that
     /// was restored.
     /// </summary>
     public Guid? RollbackSourceEntryId { get; init; }

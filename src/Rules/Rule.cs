@@ -118,7 +118,7 @@ namespace LanriNia.RulesEngine.Rules
             // Resolve the value (literal or variable reference)
             var resolvedValue = ResolveValue(variableResolver, environment);
 
-            object? rightValue;
+            object? itemValue;
             Type? propertyType = null;
 
             // When the environment flag is set, the environment value takes the place of the item
@@ -128,10 +128,10 @@ namespace LanriNia.RulesEngine.Rules
                 // An environment rule evaluated without an environment never matches. A missing
                 // entry instead gives a null left operand and a null type.
                 if (environment == null) return false;
-                rightValue = environment.GetValue(EnvironmentValueName);
+                itemValue = environment.GetValue(EnvironmentValueName);
                 // The evaluator is chosen from the runtime type of the environment value, not from
                 // a declared type.
-                propertyType = rightValue?.GetType();
+                propertyType = itemValue?.GetType();
             }
             else
             {
@@ -143,8 +143,8 @@ namespace LanriNia.RulesEngine.Rules
                 // field fails quietly as a non-match.
                 if (prop == null) return false;
 
-                // Get left and right operands
-                rightValue = item?.GetType().GetProperty(Field)?.GetValue(item, null);
+                // Get the left operand and its type
+                itemValue = item?.GetType().GetProperty(Field)?.GetValue(item, null);
                 propertyType = item?.GetType().GetProperty(Field)?.PropertyType;
             }
 
@@ -152,9 +152,8 @@ namespace LanriNia.RulesEngine.Rules
 
             // Create appropriate evaluator and evaluate
             var evaluator = OperatorEvaluatorFactory.GetEvaluator(propertyType);
-            // rightValue holds the item's own value (the left side); resolvedValue is the rule's
-            // comparison value.
-            return evaluator.Evaluate(rightValue, resolvedValue, Operator);
+            // itemValue is the left operand; resolvedValue is the rule's comparison value.
+            return evaluator.Evaluate(itemValue, resolvedValue, Operator);
         }
 
         /// <summary>
